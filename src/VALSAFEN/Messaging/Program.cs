@@ -11,12 +11,11 @@ using VALSAFEN.Client.Core;
 using VALSAFEN.Client.Core.DB;
 using VALSAFEN.Client.Core.Helpers;
 using VALSAFEN.Client.Core.Web;
-using VALSAFEN.Contracts.Pelnotia;
+using ClientMessaging = VALSAFEN.Contracts.Infiniscale.ClientMessaging;
 using VALSAFEN.Operations;
 using VALSAFEN.SharedContext.Logging;
 using VALSAFENOnlineBackup.Client.Library;
 using VALSAFENOnlineBackup.Client.Library.Core.User;
-using VALSAFENOnlineBackup.Client.Library.Tools.CrashReport;
 using VALSAFENOnlineBackup.Client.Library.Tools.Diagnostics;
 using VALSAFENOnlineBackup.Client.Library.Windows;
 
@@ -123,7 +122,7 @@ namespace VALSAFEN.Messaging
 				Application.SetCompatibleTextRenderingDefault(false);
 				_form = new WebMessageForm();
 				_form.Load += FormLoaded;
-				Application.Run();
+				Application.Run(_form);
 			}
 		}
 
@@ -159,7 +158,7 @@ namespace VALSAFEN.Messaging
 		{
 			GetLog().Debug("-----Checking for messages");
 
-			if (!Environment.UserInteractive)
+			if (!Environment.UserInteractive && Type.GetType("Mono.Runtime") == null)
 			{
 				GetLog().Warn("-----User is not interactive");
 				return;

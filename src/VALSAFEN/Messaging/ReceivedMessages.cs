@@ -8,6 +8,7 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using VALSAFEN.Client.Core.Helpers;
 using VALSAFENOnlineBackup.Common;
+using DorbeVex.Common;
 using System.Windows.Forms;
 
 namespace VALSAFEN.Messaging
