@@ -92,10 +92,10 @@ namespace VALSAFENOnlineBackup.Client.Library.Repositories
 		{
 			lock (_db)
 			{
-				using (SqliteCommand command = _db.CreateCommand())
+				_db.Open();
+				try
 				{
-					_db.Open();
-					try
+					using (SqliteCommand command = _db.CreateCommand())
 					{
 						command.CommandText = "SELECT LastBackupTime FROM Accounts WHERE Login = @login";
 						command.Parameters.AddWithValue("@login", login);
@@ -110,10 +110,10 @@ namespace VALSAFENOnlineBackup.Client.Library.Repositories
 							};
 						}
 					}
-					finally
-					{
-						_db.Close();
-					}
+				}
+				finally
+				{
+					_db.Close();
 				}
 			}
 		}

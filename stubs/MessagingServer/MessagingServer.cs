@@ -29,21 +29,22 @@ public sealed class MessagingServer : IClientMessagingService, IDisposable
 		_pageAddress = pageAddress;
 		_host = new ServiceHost(this, new Uri(serviceAddress));
 		_host.AddServiceEndpoint(typeof(IClientMessagingService), new BasicHttpBinding(), "ClientMessagingService");
-		_host.Open();
+		OnOwnThread(_host.Open);
 		_pages.Prefixes.Add(pageAddress);
 		_pages.Start();
 		Task.Run(ServePages);
 	}
 
 	/// <summary>
-	/// The last GetMessage request, for tests to read
+	/// The last request, for tests to read
 	/// </summary>
-	public GetMessageRequest LastRequest { get; private set; }
+	public IsMessagingEnabledRequest LastRequest { get; set; }
 
 	XElement Data => XElement.Load(_dataFile);
 
 	public IsMessagingEnabledResult IsMessagingEnabled(IsMessagingEnabledRequest request)
 	{
+		LastRequest = request;
 		Console.WriteLine("IsMessagingEnabled user={0} system={1}", request.UserName, request.SystemName);
 		return new IsMessagingEnabledResult
 		{
@@ -103,7 +104,18 @@ public sealed class MessagingServer : IClientMessagingService, IDisposable
 	public void Dispose()
 	{
 		_pages.Close();
-		_host.Close();
+		OnOwnThread(_host.Close);
+	}
+
+	/// <summary>
+	/// Mono leaves a finished TransactionScope current on the thread that opens or closes a ServiceHost,
+	/// which a database connection opened later on that thread would join: keep the caller's thread clean
+	/// </summary>
+	static void OnOwnThread(Action action)
+	{
+		var thread = new Thread(() => action());
+		thread.Start();
+		thread.Join();
 	}
 
 	/// <summary>

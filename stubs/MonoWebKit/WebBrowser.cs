@@ -9,7 +9,6 @@ using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Mono.WebBrowser;
@@ -21,7 +20,6 @@ namespace Mono.WebKit
 {
 	public class WebBrowser : IWebBrowser, INavigation, IDocument, IElement
 	{
-		SynchronizationContext _ui;
 		Control _control;
 		string _url;
 		string _body = "";
@@ -29,11 +27,10 @@ namespace Mono.WebKit
 		static System.Exception N() => new NotSupportedException();
 
 		/// <summary>
-		/// Called on the UI thread with the WebBrowser control's handle
+		/// Called on the UI thread with the WebBrowser control's handle; the events are raised on that thread
 		/// </summary>
 		public bool Load(IntPtr handle, int width, int height)
 		{
-			_ui = SynchronizationContext.Current;
 			_control = Control.FromHandle(handle);
 			_control.Paint += (s, e) => TextRenderer.DrawText(e.Graphics, InnerText, _control.Font, _control.ClientRectangle, Color.Black, TextFormatFlags.WordBreak);
 			_control.Click += (s, e) =>
@@ -47,7 +44,7 @@ namespace Mono.WebKit
 
 		public void Go(string url)
 		{
-			_ui.Post(_ => LoadStarted?.Invoke(this, new LoadStartedEventArgs(url, null)), null);
+			_control.BeginInvoke(new Action(() => LoadStarted?.Invoke(this, new LoadStartedEventArgs(url, null))));
 			Task.Run(() =>
 			{
 				string html;
@@ -60,13 +57,13 @@ namespace Mono.WebKit
 				{
 					html = "";
 				}
-				_ui.Post(_ =>
+				_control.BeginInvoke(new Action(() =>
 				{
 					_url = url;
 					_body = Regex.Match(html, "<body[^>]*>(.*)</body>", RegexOptions.IgnoreCase | RegexOptions.Singleline).Groups[1].Value;
 					_control.Invalidate();
 					LoadFinished?.Invoke(this, new LoadFinishedEventArgs(url));
-				}, null);
+				}));
 			});
 		}
 
@@ -87,6 +84,8 @@ namespace Mono.WebKit
 		public void Activate() { }
 		public void Deactivate() { }
 		public void Resize(int width, int height) => _control?.Invalidate();
+		public void Reload() => _control?.Invalidate();
+		public void Reload(ReloadOption option) => _control?.Invalidate();
 
 		public event NodeEventHandler KeyDown, KeyPress, KeyUp, MouseClick, MouseDoubleClick, MouseDown, MouseEnter, MouseLeave, MouseMove, MouseUp;
 		public event NodeEventHandler Click, DoubleClick, MouseOver, OnFocus, OnBlur;
@@ -114,8 +113,6 @@ namespace Mono.WebKit
 		public bool Back() => throw N();
 		public bool Forward() => throw N();
 		public void Home() => throw N();
-		public void Reload() => throw N();
-		public void Reload(ReloadOption option) => throw N();
 		public void Stop() => throw N();
 		public void Go(int index) => throw N();
 		public void Go(int index, bool relative) => throw N();
