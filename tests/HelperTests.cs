@@ -6,13 +6,12 @@ using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using DorbeVex.Common;
-using Mono.Data.Sqlite;
 using VALSAFEN.Client.Core.DB;
 using VALSAFEN.Contracts.Infiniscale.ClientMessaging;
 using VALSAFEN.Messaging;
-using VALSAFENOnlineBackup.Client.Library;
 using VALSAFENOnlineBackup.Client.Library.Repositories;
 using Xunit;
+using static TestSupport;
 
 public class HelperTests
 {
@@ -49,14 +48,7 @@ public class HelperTests
 	[Fact]
 	public void AccountRepository_LoadSettings_NullForUnknownAccount_NullTimeWhenNoneStored()
 	{
-		Bootstraper.SetupDatabase();
-		using (SqliteConnection db = DB.Config())
-		using (SqliteCommand command = db.CreateCommand())
-		{
-			db.Open();
-			command.CommandText = "INSERT OR REPLACE INTO Accounts VALUES ('never', NULL), ('alice', '2026-12-01 22:00:00')";
-			command.ExecuteNonQuery();
-		}
+		StoreAccounts("('never', NULL), ('alice', '2026-12-01 22:00:00')");
 		var repository = new AccountRepository(DB.Config());
 		Assert.Null(repository.LoadSettings("nobody"));
 		Assert.Null(repository.LoadSettings("never").LastBackupTime);

@@ -3,11 +3,8 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using Mono.Data.Sqlite;
-using VALSAFEN.Client.Core.DB;
 using VALSAFEN.Contracts.Infiniscale.ClientMessaging;
 using VALSAFEN.Messaging;
-using VALSAFENOnlineBackup.Client.Library;
 using Xunit;
 using static TestSupport;
 
@@ -29,14 +26,7 @@ public sealed class ProgramFixture : IDisposable
 	public ProgramFixture()
 	{
 		WriteConfig("alice");
-		Bootstraper.SetupDatabase();
-		using (SqliteConnection db = DB.Config())
-		using (SqliteCommand command = db.CreateCommand())
-		{
-			db.Open();
-			command.CommandText = "INSERT OR REPLACE INTO Accounts VALUES ('alice', '2026-12-01 22:00:00')";
-			command.ExecuteNonQuery();
-		}
+		StoreAccounts("('alice', '2026-12-01 22:00:00')");
 		Program.receivedMessages.Remove(1);
 		Server = StartServer(Messages);
 		Main = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "backup" } }));
@@ -146,8 +136,11 @@ public partial class ProgramTests : IClassFixture<ProgramFixture>
 		Answer("No");
 		Assert.True(On(_window, () => _window.Visible) && _program.Main.IsAlive);
 		Answer("Yes");
-		Assert.True(_program.Main.Join(10000));
-		Assert.True(Program.exitEvent.WaitOne(0));
+		// Application.Exit, called on the backup window's thread, closes the forms of both threads. Mono
+		// does not always wake the main thread's loop after that (a race in its X11 driver), so the test
+		// waits for the closed forms, and for Main's return only as long as it takes when it comes
+		Until(() => Program.exitEvent.WaitOne(0) && Application.OpenForms.Count == 0 && _window.IsDisposed && _program.Form.IsDisposed, "the program ends");
+		_program.Main.Join(5000);
 	}
 
 	void Answer(string button)

@@ -5,6 +5,9 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using DorbeVex.Common;
+using Mono.Data.Sqlite;
+using VALSAFEN.Client.Core.DB;
+using VALSAFENOnlineBackup.Client.Library;
 using VALSAFEN.SharedContext.Logging;
 using VALSAFENOnlineBackup.Common;
 using VALSAFEN.Client.Core.Helpers;
@@ -48,10 +51,27 @@ static class TestSupport
 					BackupSetFilesSize = 1, BackupSetFilesCount = 2, ScannedFilesSize = 3, ScannedFilesCount = 4, ProtectedFilesSize = 5, ProtectedFilesCount = 6 });
 	}
 
+	/// <summary>
+	/// Stores accounts in the config database as the backup client does
+	/// </summary>
+	public static void StoreAccounts(string values)
+	{
+		Bootstraper.SetupDatabase();
+		using (SqliteConnection db = DB.Config())
+		using (SqliteCommand command = db.CreateCommand())
+		{
+			db.Open();
+			command.CommandText = "INSERT OR REPLACE INTO Accounts VALUES " + values;
+			command.ExecuteNonQuery();
+		}
+	}
+
 	public static long LogLength => File.Exists(Context.I.LogManager.LogFile) ? new FileInfo(Context.I.LogManager.LogFile).Length : 0;
 
 	public static string LogSince(long offset)
 	{
+		if (!File.Exists(Context.I.LogManager.LogFile))
+			return "";
 		using (var stream = new FileStream(Context.I.LogManager.LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 		{
 			stream.Position = offset;
@@ -73,7 +93,7 @@ static class TestSupport
 				// a collection changed while it was read: ask again
 			}
 		}
-		Assert.True(false, "Timed out waiting until " + what);
+		Assert.Fail("Timed out waiting until " + what);
 	}
 
 	public static T On<T>(Control control, Func<T> read) => (T)control.Invoke(read);
