@@ -82,11 +82,13 @@ public sealed class LogWindow : Form
     }
 
 	/// <summary>
-	/// The handler calls CheckForMessages with null; it does not exit directly.
+	/// The handler calls CheckForMessages with null, then closes the window, which asks whether to
+	/// exit the program.
 	/// </summary>
 	void buttonExit_Click(object sender, EventArgs e)
 	{
 		Program.CheckForMessages(null);
+		Close();
 	}
 
 	protected override void Dispose(bool disposing)

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using VALSAFEN.Contracts.Infiniscale.ClientMessaging;
 using VALSAFEN.Messaging;
@@ -37,7 +38,7 @@ public sealed class WebMessageForm : VALSAFENForm
 		MaximizeBox = false;
 
 		// Display the message once the document has loaded
-		webbrowser.DocumentCompleted += (s, e) =>
+		webbrowser.DocumentCompleted += async (s, e) =>
 		{
 			try
 			{
@@ -92,9 +93,9 @@ public sealed class WebMessageForm : VALSAFENForm
                     if (DateTime.Now.TimeOfDay > m_getmessageresult.ShowTime.Value.TimeOfDay)
                         sleep = sleep.Add(new TimeSpan(24, 0, 0));
                     Program.GetLog().Info(@"WebBrowser.Sleep {0}", sleep.ToReadableString());
-                    // This blocks the UI thread inside the event handler until the show time or
-                    // exit. Index 0 means the exit event fired, so the window is never shown.
-                    int sleepResult = WaitHandle.WaitAny(new WaitHandle[] { Program.exitEvent }, sleep);
+                    // The wait runs off the UI thread, which goes on to handle its messages until the
+                    // show time or exit. Index 0 means the exit event fired, so the window is never shown.
+                    int sleepResult = await Task.Run(() => WaitHandle.WaitAny(new WaitHandle[] { Program.exitEvent }, sleep));
                     if (sleepResult == 0) return;
                 }
 

@@ -120,12 +120,12 @@ public partial class ProgramTests : IClassFixture<ProgramFixture>
 	}
 
 	[Fact]
-	public void E_ExitProgramButton_RunsMessageCheck()
+	public void E_ExitProgramButton_RunsMessageCheck_ThenAsksToExit()
 	{
 		_program.Server.LastRequest = null;
-		On(_window, () => { Control<Button>("buttonExit").PerformClick(); return 0; });
+		Answer("No", Control<Button>("buttonExit").PerformClick);
 		Assert.IsType<GetMessageRequest>(_program.Server.LastRequest);
-		Assert.True(_program.Main.IsAlive);
+		Assert.True(On(_window, () => _window.Visible) && _program.Main.IsAlive);
 		Until(() => On(_program.Form, () => _program.Form.Visible), "alice's message is shown");
 		_program.Form.SetShown(false);
 	}
@@ -143,12 +143,13 @@ public partial class ProgramTests : IClassFixture<ProgramFixture>
 		_program.Main.Join(5000);
 	}
 
-	void Answer(string button)
+	void Answer(string button, Action ask = null)
 	{
-		_window.BeginInvoke(new Action(_window.Close));
+		IAsyncResult asked = _window.BeginInvoke(ask ?? _window.Close);
 		Form box = null;
 		Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Confirm Exit")) != null, "the question is asked");
 		box.Invoke(new Action(() => box.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick()));
-		Until(() => !Application.OpenForms.Cast<Form>().Contains(box), "the question is answered");
+		// the close returns only after its closing handler, so the next close is not taken for this one
+		Until(() => asked.IsCompleted, "the question is answered");
 	}
 }

@@ -19,10 +19,11 @@ public partial class ProgramTests
 
 	bool Visible => On(Form, () => Form.Visible);
 
-	void Show(int id, DateTime? showTime = null)
+	void Show(int id, DateTime? showTime = null, Action whileWaiting = null)
 	{
 		Program.receivedMessages.Remove(id);
 		Form.ShowMessage(new GetMessageResult { MessageId = id, MessageUrl = "http://127.0.0.1:8734/message/" + id, ShowTime = showTime, WindowWidth = 320, WindowHeight = 160 });
+		whileWaiting?.Invoke();
 		Until(() => Program.receivedMessages.ContainsKey(id) && Visible, "message " + id + " is shown");
 	}
 
@@ -44,8 +45,14 @@ public partial class ProgramTests
 	public void M_ShowMessage_WaitsForShowTime_ShowsSizedAtBottomRight_AndMarksIt()
 	{
 		DateTime start = DateTime.Now;
-		Show(11, start.AddSeconds(2));
-		Assert.True(DateTime.Now - start > TimeSpan.FromSeconds(1.5));
+		long log = LogLength;
+		Show(11, start.AddSeconds(3), () =>
+		{
+			Until(() => LogSince(log).Contains("WebBrowser.Sleep"), "the show time is waited for");
+			// the window's thread goes on handling its messages while it waits
+			Assert.True(Form.BeginInvoke(new Action(() => { })).AsyncWaitHandle.WaitOne(1000));
+		});
+		Assert.True(DateTime.Now - start > TimeSpan.FromSeconds(2.5));
 		Assert.True(Program.receivedMessages[11] >= start);
 		Rectangle area = Screen.PrimaryScreen.WorkingArea;
 		Assert.Equal(new Size(320, 160), On(Form, () => Form.ClientSize));
