@@ -28,9 +28,9 @@ namespace VALSAFEN.Messaging
 		private static bool _isMessagesBackup;
 		private static long messageCheckFrequency = 2 * 60 * 60 * 1000L; //2 hours
 		private static System.Threading.Timer checkMessageTimer;
-		private static System.Threading.Mutex sosmsgMutex;
+		private static System.Threading.Mutex runningMutex;
 		public static readonly ReceivedMessages receivedMessages;
-		private static VALSAFENOnlineBackup.Client.Library.Repositories.IAccountRepository accountRepository;
+		private static IAccountRepository accountRepository;
 
 		static Program()
 		{
@@ -71,19 +71,19 @@ namespace VALSAFEN.Messaging
 				AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 				Application.ApplicationExit += Application_ApplicationExit;
 
-			InternetSettings.Instance.ApplyProxy();
-			Bootstraper.SetupLogger(null, null);
-			_log = Context.I.LogManager.GetLog(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-			operation.Publish();
-			Bootstraper.SetupDatabase();
-			Bootstraper.SetupWeb();
+				InternetSettings.Instance.ApplyProxy();
+				Bootstraper.SetupLogger(null, null);
+				_log = Context.I.LogManager.GetLog(MethodBase.GetCurrentMethod().DeclaringType);
+				operation.Publish();
+				Bootstraper.SetupDatabase();
+				Bootstraper.SetupWeb();
 
 				if (!BuildSettings.UseMessaging || Global.IsSilentMode)
 				{
 					return;
 				}
 				SetIsMessagesBackup(args.Count(s => s.Equals("backup", StringComparison.InvariantCultureIgnoreCase)) > 0);
-				if (EnsureSingleInstance())
+				if (IsAnotherInstanceRunning())
 				{
 					if (IsMessagesBackup())
 					{
@@ -99,7 +99,7 @@ namespace VALSAFEN.Messaging
 						int retryDelay = 0;
 						try
 						{
-							if (!CheckMessage(VALSAFENOnlineBackup.Common.Config.Instance.LastLogin))
+							if (!IsMessagingEnabled(VALSAFENOnlineBackup.Common.Config.Instance.LastLogin))
 							{
 								GetLog().Warn("-----Messaging is disabled for user " + VALSAFENOnlineBackup.Common.Config.Instance.LastLogin);
 								Application.Exit();
@@ -130,7 +130,7 @@ namespace VALSAFEN.Messaging
 		{
 			if (IsMessagesBackup())
 			{
-				var t = new Thread(run_backup)
+				var t = new Thread(RunLogWindow)
 				{
 					IsBackground = true
 				};
@@ -138,7 +138,7 @@ namespace VALSAFEN.Messaging
 			}
 		}
 
-		private static void run_backup()
+		private static void RunLogWindow()
 		{
 			Application.Run(new LogWindow(string.Format("Scheduled Backup started, next message check in {0}", TimeSpanExtensions.ToReadableString(TimeSpan.FromMilliseconds(messageCheckFrequency)))));
 		}
@@ -164,7 +164,7 @@ namespace VALSAFEN.Messaging
 				return;
 			}
 
-			checkMessageTimer.Change(Timeout.Infinite, Timeout.Infinite);//Disable time until finishing opertation
+			checkMessageTimer.Change(Timeout.Infinite, Timeout.Infinite);//Disable timer until finishing operation
 
 			try
 			{
@@ -178,7 +178,7 @@ namespace VALSAFEN.Messaging
 				{
 					LogWindow.SetValue(login);
 					GetLog().Debug($"-----Checking for message for user {login}");
-					ClientMessaging.GetMessageResult result = CheckMessageAsync(login);
+					ClientMessaging.GetMessageResult result = GetMessage(login);
 
 					if (result == null)
 					{
@@ -212,7 +212,7 @@ namespace VALSAFEN.Messaging
 			}
 		}
 
-		private static bool CheckMessage(string login)
+		private static bool IsMessagingEnabled(string login)
 		{
 			using (var channel = WS.Init<ClientMessaging.IClientMessagingService>())
 			{
@@ -227,7 +227,7 @@ namespace VALSAFEN.Messaging
 			}
 		}
 
-		private static ClientMessaging.GetMessageResult CheckMessageAsync(string login)
+		private static ClientMessaging.GetMessageResult GetMessage(string login)
 		{
 			using (var wsClient = WS.Init<ClientMessaging.IClientMessagingService>())
 			{
@@ -235,7 +235,7 @@ namespace VALSAFEN.Messaging
 				var accountSettings = accountRepository.LoadSettings(login);
 				if (accountSettings != null)
 				{
-					lastBackupDate = accountSettings?.LastBackupTime;
+					lastBackupDate = accountSettings.LastBackupTime;
 				}
 				return wsClient.Channel.GetMessage(new ClientMessaging.GetMessageRequest
 				{
@@ -270,8 +270,7 @@ namespace VALSAFEN.Messaging
 		{
 			try
 			{
-				Exception exc = (Exception)e.ExceptionObject;
-				_log.Fatal(exc, "Thread Exception");
+				_log.Fatal((Exception)e.ExceptionObject, "Thread Exception");
 			}
 			finally
 			{
@@ -283,8 +282,7 @@ namespace VALSAFEN.Messaging
 		{
 			try
 			{
-				Exception exc = e.Exception;
-				_log.Fatal(exc, "Thread Exception");
+				_log.Fatal(e.Exception, "Thread Exception");
 			}
 			finally
 			{
@@ -297,12 +295,12 @@ namespace VALSAFEN.Messaging
 			return _log;
 		}
 
-		private static bool EnsureSingleInstance()
+		private static bool IsAnotherInstanceRunning()
 		{
-			bool singleInstance;
-			sosmsgMutex = new System.Threading.Mutex(false, "VALSAFEN_MSG_RUNNING_MUTEX", out singleInstance);
+			bool createdNew;
+			runningMutex = new System.Threading.Mutex(false, "VALSAFEN_MSG_RUNNING_MUTEX", out createdNew);
 
-			return !singleInstance;
+			return !createdNew;
 		}
 	}
 
