@@ -13,7 +13,7 @@ using DorbeVex.Common;
 
 public sealed class WebMessageForm : VALSAFENForm
 {
-	bool m_enabled;
+	bool m_shown;
 	
 	GetMessageResult m_getmessageresult;
 
@@ -81,7 +81,7 @@ public sealed class WebMessageForm : VALSAFENForm
 					return;
 				}
 
-                // Set to enabled webbrowser events
+                // Mark the message window as shown
                 SetShown(true);
 
                 // Sleep wait until ShowTime or shutdown event exit
@@ -102,8 +102,8 @@ public sealed class WebMessageForm : VALSAFENForm
                 Program.GetLog().Debug(@"WebBrowser.DocumentCompleted SUCCESS - DISPLAY MESSAGE WINDOW");
 
                 // Set webbrowser window size from settings
-                if ((int)m_getmessageresult.WindowWidth > 0 && (int)m_getmessageresult.WindowHeight > 0)
-                    SetClientSizeCore((int)m_getmessageresult.WindowWidth, (int)m_getmessageresult.WindowHeight);
+                if (m_getmessageresult.WindowWidth > 0 && m_getmessageresult.WindowHeight > 0)
+                    SetClientSizeCore(m_getmessageresult.WindowWidth, m_getmessageresult.WindowHeight);
 
                 // Dock window to primary screen
                 Location = new Point(Screen.PrimaryScreen.WorkingArea.Width - Width, Screen.PrimaryScreen.WorkingArea.Height - Height);
@@ -119,9 +119,9 @@ public sealed class WebMessageForm : VALSAFENForm
                 {
                     Program.MarkMessageShown(m_getmessageresult);
                 }
-                catch (Exception openurlEx)
+                catch (Exception error)
                 {
-                    Program.GetLog().Error(openurlEx);
+                    Program.GetLog().Error(error);
                 }
 			}
 			catch (Exception ex)
@@ -198,28 +198,28 @@ public sealed class WebMessageForm : VALSAFENForm
 			// Cancel, just hide it, else you will dispose of it
 			e.Cancel = true;
 
-			// Set to disabled webbrowser events
+			// Mark the message window as no longer shown
 			SetShown(false);
 		}
 	}
 
 	public bool IsShown()
 	{
-		return m_enabled;
+		return m_shown;
 	}
 
 	/// <summary>
 	/// Sets the shown flag and hides the window when it is cleared
 	/// </summary>
-	public void SetShown(bool enabled)
+	public void SetShown(bool shown)
 	{
-		m_enabled = enabled;
+		m_shown = shown;
 		
 		// Hiding is marshalled to the UI thread so this can be called from any thread.
-		if (!m_enabled)
+		if (!m_shown)
 			this.SafeInvoke(new Action(HideWindow));
 
-		Program.GetLog().Debug(string.Format(@"MessagingForm.Enable {0}", enabled));
+		Program.GetLog().Debug(string.Format(@"MessagingForm.Enable {0}", shown));
 	}
 
 	#region UI Properties
