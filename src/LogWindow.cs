@@ -151,10 +151,10 @@ public sealed class LogWindow : Form
         this.checkBoxVisible.TabIndex = 2;
         this.checkBoxVisible.Text = "Keep Window Visible";
         this.checkBoxVisible.UseVisualStyleBackColor = true;
-        this.checkBoxVisible.CheckedChanged += new System.EventHandler((_, __) => {
-Program.SetIgnoreLastMessages(checkBoxVisible.Checked);
-Program.GetLog().Debug(string.Format("checkBoxVisible.CheckedChanged {0}", checkBoxVisible.Checked));
-});
+        this.checkBoxVisible.CheckedChanged += new System.EventHandler((sender, e) => {
+            Program.SetIgnoreLastMessages(checkBoxVisible.Checked);
+            Program.GetLog().Debug(string.Format("checkBoxVisible.CheckedChanged {0}", checkBoxVisible.Checked));
+        });
         // 
         // textBoxLog
         // 
@@ -211,18 +211,18 @@ Program.GetLog().Debug(string.Format("checkBoxVisible.CheckedChanged {0}", check
         this.Padding = new System.Windows.Forms.Padding(9);
         this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
         this.Text = "Backup Messaging Window";
-        this.FormClosing += new System.Windows.Forms.FormClosingEventHandler((_, __) => {
-if (__.CloseReason == CloseReason.UserClosing)
-{
-		if (MessageBox.Show(this, @"Exit messaging program?", @"Confirm Exit", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
-		{
-	Program.exitEvent.Set();
-	Application.Exit();
-		}
-		else
-		__.Cancel = true;
-}
-});
+        this.FormClosing += new System.Windows.Forms.FormClosingEventHandler((sender, e) => {
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                if (MessageBox.Show(this, @"Exit messaging program?", @"Confirm Exit", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
+                {
+                    Program.exitEvent.Set();
+                    Application.Exit();
+                }
+                else
+                    e.Cancel = true;
+            }
+        });
         this.groupBox1.ResumeLayout(false);
         this.groupBox1.PerformLayout();
         this.groupBox2.ResumeLayout(false);
