@@ -9,13 +9,13 @@ public static class TimeSpanExtensions
     /// </summary>
     public static string ToReadableString(this TimeSpan interval)
     {
-        var startStrings = new List<string>();
-        if (interval.Days != 0) startStrings.Add(string.Format("{0}d", interval.Days));
-        if (interval.Hours != 0) startStrings.Add(string.Format("{0}h", interval.Hours));
-        if (interval.Minutes != 0) startStrings.Add(string.Format("{0}m", interval.Minutes));
-        if (interval.Seconds != 0) startStrings.Add(string.Format("{0}s", interval.Seconds));
-        if (interval.Milliseconds != 0) startStrings.Add(string.Format("{0}ms", interval.Milliseconds));
+        var parts = new List<string>();
+        if (interval.Days != 0) parts.Add(string.Format("{0}d", interval.Days));
+        if (interval.Hours != 0) parts.Add(string.Format("{0}h", interval.Hours));
+        if (interval.Minutes != 0) parts.Add(string.Format("{0}m", interval.Minutes));
+        if (interval.Seconds != 0) parts.Add(string.Format("{0}s", interval.Seconds));
+        if (interval.Milliseconds != 0) parts.Add(string.Format("{0}ms", interval.Milliseconds));
 
-        return string.Join(" ", startStrings.ToArray());
+        return string.Join(" ", parts);
     }
 }

@@ -19,7 +19,7 @@ namespace VALSAFEN.Messaging
     public class ReceivedMessages : XmlDictionary<int, DateTime>
     {
 		private static ReceivedMessages _singleton;
-		private static readonly Object _obj = new Object();
+		private static readonly Object _loadLock = new Object();
 		public Dictionary<int, DateTime> lastMessages = new Dictionary<int, DateTime>();
 		private static string lastMessagesFile = Path.Combine(ApplicationSettings.CommonApplicationDataFolder, "LastMessage.xml");
 
@@ -40,13 +40,13 @@ namespace VALSAFEN.Messaging
 
 		private static ReceivedMessages Load()
 		{
-			lock (_obj)
+			lock (_loadLock)
 			{
 				if (File.Exists(lastMessagesFile))
 				{
 					using (TextReader reader = new StreamReader(lastMessagesFile))
 					{
-						XmlSerializer serializer = XmlSerializers.Get(typeof(ReceivedMessages)) as XmlSerializer;
+						XmlSerializer serializer = XmlSerializers.Get(typeof(ReceivedMessages));
 						try
 						{
 							XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
@@ -77,7 +77,7 @@ namespace VALSAFEN.Messaging
 			{
 				try
 				{
-					XmlSerializer serializer = XmlSerializers.Get(typeof(ReceivedMessages)) as XmlSerializer;
+					XmlSerializer serializer = XmlSerializers.Get(typeof(ReceivedMessages));
 					serializer.Serialize(writer, Instance);
 				}
 				catch (Exception)
